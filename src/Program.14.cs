@@ -1,0 +1,96 @@
+using System;
+
+namespace PriceChecker1CServer
+{
+	public partial class Program
+	{
+		static void GetProductInfoDalion4(string barcode, out string name, out string price, out string image, out string description, out string quantity)
+		{
+			// Outputs start empty so disabled or missing optional fields come back as "".
+			name = "";
+			price = "";
+			image = "";
+			description = "";
+			quantity = "";
+
+			var x = false;
+			double by = 0d;
+
+			var dd = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
+			dynamic stob = _1CConn.Справочники;
+			var cat = stob.КатегорииЦен.ПолучитьСсылку(dd);
+			dynamic query = _1CConn.NewObject("Запрос");
+			if (!x)
+			{
+				query.Текст = @"
+			ВЫБРАТЬ Цены.Номенклатура,
+					Цены.Цена КАК Цена
+				 ИЗ РегистрСведений.ЦеныНоменклатуры.СрезПоследних() КАК Цены  
+         СОЕДИНЕНИЕ РегистрСведений.ШтрихкодыНоменклатуры КАК Штрих ПО Цены.Номенклатура = Штрих.Номенклатура
+				ГДЕ Цены.КатегорияЦен = &ВидЦены И Штрих.Штрихкод = &Штрихкод";
+				query.Параметры.Вставить("ВидЦены", cat);
+				query.Параметры.Вставить("Штрихкод", barcode);
+			}
+
+			dynamic result = query.Выполнить().Выбрать();
+			// Only the first matching row is used.
+			if (result.Следующий())
+			{
+				name = (String)(_1CConn.String(result.Номенклатура) ?? "");
+				if (!x)
+				{
+					price = (String)(_1CConn.String(result.Цена) ?? "");
+					// Drops the decimal comma and no-break group spaces, e.g. "1 234,50" becomes
+					// "1234.50".
+					price = price.Replace(",", ".").Replace("\u00A0", "");
+				}
+				else
+				{
+					price = ((double)(result.Цена * by)).ToString().Replace(",", ".").Replace("\u00A0", "");
+				}
+
+				dynamic query0 = _1CConn.NewObject("Запрос");
+
+				// Only one attached file not marked for deletion becomes the image, sent as
+				// base64.
+				query0.Текст = "ВЫБРАТЬ\tПЕРВЫЕ 1 Ссылка ИЗ Справочник.НоменклатураПрисоединенныеФайлы ГДЕ ВладелецФайла = &Владелец И НЕ ПометкаУдаления";
+				query0.Параметры.Вставить("Владелец", result.Номенклатура.Ссылка);
+				dynamic result0 = query0.Выполнить().Выбрать();
+				if (result0.Следующий())
+				{
+					dynamic file = _1CConn.РаботаСФайлами.ДвоичныеДанныеФайла(result0.Ссылка);
+					image = (String)_1CConn.Base64Строка(file);
+
+				}
+				if (Settings.ShowProductInfo)
+					description = (String)(_1CConn.String(result.Номенклатура.Описание) ?? "");
+				if (Settings.ShowProductQuantity)
+				{
+					dynamic query1 = _1CConn.NewObject("Запрос");
+					// A blank StoreId sums stock over all warehouses.
+					if (!string.IsNullOrWhiteSpace(Settings.StoreId))
+					{
+						var id = _1CConn.Справочники.Склады.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId));
+						query1.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура И Склад = &Склад)";
+						query1.Параметры.Вставить("Склад", id);
+					}
+					else
+					{
+						query1.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура)";
+					}
+					query1.Параметры.Вставить("Номенклатура", result.Номенклатура);
+					// Reusing result discards the price row, so anything read from it must come
+					// before this line.
+					result = query1.Выполнить().Выбрать();
+					// No balance row yields "Остаток: 0" instead of an empty string.
+					quantity = (String)("Остаток: " + (result.Следующий() ? (_1CConn.String(result.Quantity) ?? "") : "0"));
+				}
+			}
+			else
+			{
+				// No price of the configured type for this barcode counts as not found.
+				throw new Exception("Товар не найден!");
+			}
+		}
+	}
+}

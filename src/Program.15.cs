@@ -1,0 +1,89 @@
+using System;
+using System.Runtime.Versioning;
+using Newtonsoft.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.Extensions.Hosting.WindowsServices;
+
+namespace PriceChecker1CServer
+{
+    public partial class Program
+    {
+        private static void GetProductInfoDalionStoreLight(string barcode, out string name, out string price, out string image, out string description, out string quantity)
+        {
+            // Outputs start as empty strings so unset fields are never null; image and description
+            // are never filled here.
+            name = "";
+            price = "";
+            image = "";
+            description = "";
+            quantity = "";
+
+            dynamic catalog = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
+            dynamic Ссылка = _1CConn.Справочники.КатегорииЦен.ПолучитьСсылку(catalog);
+            dynamic Запрос = _1CConn.NewObject("Запрос");
+            bool serverMode = false;
+            double priceFactor = 0d;
+            if (!serverMode)
+            {
+                Запрос.Текст = @"
+			ВЫБРАТЬ Цены.Номенклатура,
+					Цены.Цена КАК Цена
+				 ИЗ РегистрСведений.ЦеныНоменклатуры.СрезПоследних() КАК Цены  
+         СОЕДИНЕНИЕ РегистрСведений.Штрихкоды КАК Штрих ПО Цены.Номенклатура = Штрих.Номенклатура
+				ГДЕ Цены.КатегорияЦен = &ВидЦены И Штрих.Штрихкод = &Штрихкод";
+                Запрос.Параметры.Вставить("ВидЦены", Ссылка);
+                Запрос.Параметры.Вставить("Штрихкод", barcode);
+            }
+
+            dynamic Выбрать = Запрос.Выполнить().Выбрать();
+
+            // Only the first row is read, even when several rows match the barcode.
+            if (Выбрать.Следующий() == true)
+            {
+                name = _1CConn.String(Выбрать.Номенклатура) ?? "";
+                if (!serverMode)
+                {
+                    price = _1CConn.String(Выбрать.Цена) ?? "";
+                    price = price.Replace(",", ".").Replace("\u00A0", "");
+                }
+                else
+                {
+                    double cena = Выбрать.Цена * priceFactor;
+                    price = cena.ToString().Replace(",", ".").Replace("\u00A0", "");
+                }
+                
+                if(Settings.ShowProductQuantity) {
+                    dynamic ВыборкаОстатков = _1CConn.NewObject("Запрос");
+                    // A blank StoreId drops the warehouse condition, so the balance query filters
+                    // by item only.
+                    if(!String.IsNullOrWhiteSpace(Settings.StoreId)) {
+                        dynamic Склад = _1CConn.Справочники.Склады.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId));
+                        ВыборкаОстатков.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура И Склад = &Склад)";
+                        ВыборкаОстатков.Параметры.Вставить("Склад", Склад);
+                    } else {
+                        ВыборкаОстатков.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура)";
+                    }
+                    ВыборкаОстатков.Параметры.Вставить("Номенклатура", Выбрать.Номенклатура);
+                    dynamic ВыборкаОстатков2 = ВыборкаОстатков.Выполнить().Выбрать();
+                    // An item with no balance row is reported as "0" after the same label, not
+                    // left empty.
+                    quantity = "Остаток: " + (ВыборкаОстатков2.Следующий() == true ? _1CConn.String(ВыборкаОстатков2.Quantity) ?? "" : "0" );
+                }
+            }
+            else
+            {
+                // An unmatched barcode surfaces to the caller only as this exception.
+                throw new Exception("Товар не найден!");
+            }
+        }
+
+    }
+}
