@@ -19,69 +19,6 @@ namespace PriceChecker1CServer
 {
     public partial class Program
     {
-        public static void Main(string[] args)
-        {
-            if ((args.Length == 3) && (args[0] == "-Test1CConnector"))
-                Console.Error.WriteLine(Test1C8Connector(args[1], args[2]));
-            else if ((args.Length == 3) && (args[0] == "-Test1CServer"))
-                Console.Error.WriteLine(Test1C8Server(args[1], args[2]));
-            else if ((args.Length == 1) && (args[0] == "-Run"))
-                Run();
-            else
-            {
-                var processFileName = System.IO.Path.GetFileName(Environment.ProcessPath);
-                Console.WriteLine($"Запуск сервера:{Environment.NewLine}{processFileName}{Environment.NewLine}-Run");
-            }
-     
-        }
-
-        static void Run()
-        {
-            // Settings
-            LoadSettings();
-
-            var builder = WebApplication.CreateBuilder(Environment.GetCommandLineArgs());
-                
-            builder.Host.ConfigureLogging(logging =>
-            {
-                logging.AddConsole();
-                logging.SetMinimumLevel(LogLevel.Warning);
-            });
-
-            if (OperatingSystem.IsWindows()) builder.Host.UseWindowsService();
-
-            builder.Services.AddRazorPages();
-            builder.Services.AddControllers();
-                
-            var app = builder.Build();
-
-            // Cors
-            app.Use(async (context, next) =>
-            {
-                context.Response.Headers["Access-Control-Allow-Origin"] = "*";
-                context.Response.Headers["Access-Control-Allow-Methods"] = "POST, OPTIONS";
-                context.Response.Headers["Access-Control-Allow-Headers"] = "Content-Type, Authorization";
-
-                if (context.Request.Method == "OPTIONS")
-                {
-                    context.Response.StatusCode = 200;
-                    return;
-                }
-
-                await next();
-            });
-
-            app.MapRazorPages();
-            app.MapControllers();
-
-            app.Urls.Clear();
-            app.Urls.Add($"http://0.0.0.0:{Settings.ServerPort}");
-            app.Urls.Add($"https://0.0.0.0:{Settings.ServerPort + 1}");
-
-            app.Run();
-
-        }
-
     }    
 }
 

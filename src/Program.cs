@@ -15,7 +15,6 @@ namespace PriceChecker1CServer
 {
     public partial class Program
     {
-        public static _Settings Settings;
         public static int Main(string[] args)
         {
             string rootDir = AppContext.BaseDirectory;
@@ -66,6 +65,22 @@ namespace PriceChecker1CServer
                 });
 
                 var app = builder.Build();
+
+                // Cors
+                app.Use(async (context, next) =>
+                {
+                    context.Response.Headers["Access-Control-Allow-Origin"] = "*";
+                    context.Response.Headers["Access-Control-Allow-Methods"] = "POST, OPTIONS";
+                    context.Response.Headers["Access-Control-Allow-Headers"] = "Content-Type, Authorization";
+
+                    if (context.Request.Method == "OPTIONS")
+                    {
+                        context.Response.StatusCode = 200;
+                        return;
+                    }
+
+                    await next();
+                });
 
                 app.UseAuthorization();
                 app.UseRouting();
