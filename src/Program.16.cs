@@ -138,7 +138,7 @@ namespace PriceChecker1CServer
 
         static object Get1CInstance(string connector)
         {
-            Type? type = Type.GetTypeFromProgID(connector);
+            Type? type = Type.GetTypeFromProgID(connector) ?? GetLoadedType(connector);
 
             if (type == null)
             {
@@ -153,6 +153,11 @@ namespace PriceChecker1CServer
             }
 
             return obj;
+        }
+
+        static Type? GetLoadedType(string fullName)
+        {
+            return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(fullName)).FirstOrDefault(t => t != null);
         }
 
         public static bool CheckAuth(HttpRequest request, string name, string password)
@@ -425,6 +430,13 @@ namespace PriceChecker1CServer
             // The ProgID comes from the product version, e.g. 8.3.x gives "V83.COMConnector".
             string connector = $"V{versionInfo.ProductMajorPart}{versionInfo.ProductMinorPart}.COMConnector";
 
+            // Without COM the connector is not registered but loaded, and found by its ProgID as
+            // the full name of its class.
+            if (!OperatingSystem.IsWindows())
+            {
+                System.Reflection.Assembly.LoadFrom(comcntrPathname);
+            }
+
             if (register)
             {
                 bool registered = false;
@@ -433,7 +445,7 @@ namespace PriceChecker1CServer
                 // registered.
                 try
                 {
-                    Type? type = Type.GetTypeFromProgID(connector);
+                    Type? type = Type.GetTypeFromProgID(connector) ?? GetLoadedType(connector);
 
                     if (type != null)
                     {

@@ -4,10 +4,10 @@ namespace PriceChecker1CServer.Models
     // be empty.
     public class ConnectionTestRequest
     {
-        public string? Platform { get; set; }
-        public string? DbPath { get; set; }
-        public string? DbUser { get; set; }
-        public string? DbPassword { get; set; }
+        public string? Platform { get; set; } = "";
+        public string? DbPath { get; set; } = "";
+        public string? DbUser { get; set; } = "";
+        public string? DbPassword { get; set; } = "";
     }
 
     public class GetPriceTypesRequest : ConnectionTestRequest
@@ -20,6 +20,6 @@ namespace PriceChecker1CServer.Models
 
     public class BarcodeRequest
     {
-        public string? Barcode { get; set; }
+        public string? Barcode { get; set; } = "";
     }
 }

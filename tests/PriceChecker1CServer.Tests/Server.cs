@@ -11,6 +11,13 @@ namespace PriceChecker1CServer.Tests;
 /// A copy of the built server in a folder of its own, started from its executable on a free
 /// loopback port.
 /// </summary>
+/// <summary>The ids the test infobases share.</summary>
+public static class Ids
+{
+    public const string PriceType = "00000000-0000-0000-0000-0000000000a1";
+    public const string Store = "00000000-0000-0000-0000-0000000000b1";
+}
+
 public sealed class Server : IDisposable
 {
     public const string Platform = "/opt/1cv8/8.3.25.1000";
@@ -20,9 +27,12 @@ public sealed class Server : IDisposable
     public readonly HttpClient Http;
     private readonly Process _process;
 
-    public Server(object? settings = null)
+    public Server() : this(new JObject())
     {
-        var json = JObject.FromObject(settings ?? new { });
+    }
+
+    internal Server(JObject json)
+    {
         json["ServerPort"] = FreePort();
         File.WriteAllText(Path.Combine(Dir, "Settings.json"), json.ToString());
         _process = Run(Dir);
@@ -40,6 +50,30 @@ public sealed class Server : IDisposable
             }
         }
     }
+
+    /// <summary>A copy of a test infobase with the configuration's name and version set.</summary>
+    public static string Infobase(string set, string name, string version)
+    {
+        var dir = Path.Combine(Infobases, $"{set}-{name}-{version}");
+        var json = JObject.Parse(File.ReadAllText(Path.Combine(Infobases, set, "1Cv8.json")));
+        json["Метаданные"] = new JObject { ["Имя"] = name, ["Синоним"] = name, ["Версия"] = version };
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "1Cv8.json"), json.ToString());
+        return $"File=\"{dir}\"";
+    }
+
+    /// <summary>Settings for a lookup in that infobase, every option on, store and price type set.</summary>
+    public static JObject Settings(string set, string name, string version) => new()
+    {
+        ["Platform"] = Platform,
+        ["DBPath"] = Infobase(set, name, version),
+        ["PriceTypeId"] = Ids.PriceType,
+        ["PriceTypeName"] = "Розничная",
+        ["StoreId"] = Ids.Store,
+        ["ProcessWeightBarcode"] = true,
+        ["ShowProductInfo"] = true,
+        ["ShowProductQuantity"] = true,
+    };
 
     private static int FreePort()
     {
