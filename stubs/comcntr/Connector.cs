@@ -71,7 +71,7 @@ namespace Comcntr
             _ => throw new Exception($"Тип не определен ({type})"),
         };
 
-        public Ref ПолучитьСсылку(CatalogManager manager, Guid uuid) => manager.ПолучитьСсылку(uuid);
+        public Ref ПолучитьСсылку(CatalogManager manager, object uuid) => manager.ПолучитьСсылку(uuid);
 
         public string String(object? value) => value switch
         {
@@ -155,7 +155,8 @@ namespace Comcntr
             _name = name;
         }
 
-        public Ref ПолучитьСсылку(Guid uuid) => new Ref(_infobase, _name, uuid);
+        // Callers may hand the uuid over typed as object.
+        public Ref ПолучитьСсылку(object uuid) => new Ref(_infobase, _name, (Guid)uuid);
     }
 
     public class CommonModule

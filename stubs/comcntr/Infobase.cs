@@ -119,7 +119,7 @@ namespace Comcntr
             switch (json.ValueKind)
             {
                 case JsonValueKind.Number:
-                    return json.TryGetInt32(out var i) ? i : json.GetDouble();
+                    return json.TryGetInt32(out var i) ? (object)i : json.GetDouble();
                 case JsonValueKind.True:
                 case JsonValueKind.False:
                     return json.GetBoolean();

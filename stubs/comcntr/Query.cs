@@ -256,7 +256,7 @@ namespace Comcntr
             a is int or double && b is int or double ? Convert.ToDouble(a) == Convert.ToDouble(b) : a != null && a.Equals(b);
 
         private static object Number(double value) =>
-            value == Math.Floor(value) && Math.Abs(value) <= int.MaxValue ? (int)value : value;
+            value == Math.Floor(value) && Math.Abs(value) <= int.MaxValue ? (object)(int)value : value;
 
         private static bool Is(string token, string keyword) => string.Equals(token, keyword, StringComparison.OrdinalIgnoreCase);
 
