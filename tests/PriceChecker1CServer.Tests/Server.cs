@@ -36,7 +36,7 @@ public sealed class Server : IDisposable
         json["ServerPort"] = FreePort();
         File.WriteAllText(Path.Combine(Dir, "Settings.json"), json.ToString());
         _process = Run(Dir);
-        Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{json["ServerPort"]}/") };
+        Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri($"http://127.0.0.1:{json["ServerPort"]}/") };
         for (var i = 0; ; i++)
         {
             try
