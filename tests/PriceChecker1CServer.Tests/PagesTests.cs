@@ -23,12 +23,8 @@ public class PagesTests
         ["serverPassword"] = "secret",
     };
 
-    private static Task<HttpResponseMessage> Post(Server server, Dictionary<string, string> form, string user = "admin", string password = "admin")
-    {
-        var request = new HttpRequestMessage(HttpMethod.Post, "/") { Content = new FormUrlEncodedContent(form) };
-        request.Headers.Authorization = new("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{user}:{password}")));
-        return server.Http.SendAsync(request);
-    }
+    private static Task<HttpResponseMessage> Post(Server server, Dictionary<string, string> form) =>
+        server.Send(HttpMethod.Post, "/", new FormUrlEncodedContent(form), "admin", "admin");
 
     [Fact]
     public async Task SettingsPageAsksForTheServerCredentials()

@@ -7,10 +7,6 @@ using Newtonsoft.Json.Linq;
 
 namespace PriceChecker1CServer.Tests;
 
-/// <summary>
-/// A copy of the built server in a folder of its own, started from its executable on a free
-/// loopback port.
-/// </summary>
 /// <summary>The ids the test infobases share.</summary>
 public static class Ids
 {
@@ -18,6 +14,10 @@ public static class Ids
     public const string Store = "00000000-0000-0000-0000-0000000000b1";
 }
 
+/// <summary>
+/// A copy of the built server in a folder of its own, started from its executable on a free
+/// loopback port.
+/// </summary>
 public sealed class Server : IDisposable
 {
     public const string Platform = "/opt/1cv8/8.3.25.1000";
@@ -128,12 +128,13 @@ public sealed class Server : IDisposable
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 
+    /// <summary>Sends the body as JSON unless it is already HttpContent.</summary>
     public Task<HttpResponseMessage> Send(HttpMethod method, string path, object? body = null, string? user = null, string? password = null)
     {
         var request = new HttpRequestMessage(method, path);
         if (body != null)
         {
-            request.Content = new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+            request.Content = body as HttpContent ?? new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
         }
         if (user != null)
         {
