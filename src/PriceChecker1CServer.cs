@@ -172,6 +172,11 @@ namespace PriceChecker1CServer.Controllers
                     text = text + JSON.Serialize(request, true);
                     Logger.Debug(text);
                 }
+
+                if (!Program.CheckAuth(Request, Program.Settings.ServerUser, Program.Settings.ServerPassword))
+                {
+                    return Unauthorized();
+                }
                 
                 var startInfo = new ProcessStartInfo
                 {
@@ -223,6 +228,11 @@ namespace PriceChecker1CServer.Controllers
                     }
                     text = text + JSON.Serialize(request, true);
                     Logger.Debug(text);
+                }
+
+                if (!Program.CheckAuth(Request, Program.Settings.ServerUser, Program.Settings.ServerPassword))
+                {
+                    return Unauthorized();
                 }
                 
                 var priceTypes = Program.GetPriceTypes(request.Platform, Program.GetConnectionString(request.DbPath, request.DbUser, request.DbPassword));
@@ -346,6 +356,11 @@ namespace PriceChecker1CServer.Controllers
                     }
                     text = text + JSON.Serialize(request, true);
                     Logger.Debug(text);
+                }
+
+                if (!Program.CheckAuth(Request, Program.Settings.ServerUser, Program.Settings.ServerPassword))
+                {
+                    return Unauthorized();
                 }
                 
                 var stores = Program.GetStores(request.Platform, Program.GetConnectionString(request.DbPath, request.DbUser, request.DbPassword));

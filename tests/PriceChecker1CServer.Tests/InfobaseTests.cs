@@ -15,13 +15,27 @@ public class InfobaseTests : IClassFixture<Server>
 
     private static object Database(string set, string name, string version) => Database(Server.Infobase(set, name, version));
 
+    /// <summary>With the settings page's credentials, admin/admin by default.</summary>
+    private Task<HttpResponseMessage> Send(string path, object body) => _server.Send(HttpMethod.Post, path, body, "admin", "admin");
+
+    [Theory]
+    [InlineData("api/connection_test")]
+    [InlineData("api/get_price_types")]
+    [InlineData("api/get_stores")]
+    public async Task InfobaseRequestsNeedTheSettingsPageCredentials(string path)
+    {
+        var body = Database("ERP", "УправлениеПредприятием", "2.5.1.1");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _server.Send(HttpMethod.Post, path, body)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _server.Send(HttpMethod.Post, path, body, "admin", "wrong")).StatusCode);
+    }
+
     [Fact]
     public async Task ConnectionTestAnswersOkOrTheReason()
     {
-        var ok = await _server.Send(HttpMethod.Post, "api/connection_test", Database("ERP", "УправлениеПредприятием", "2.5.1.1"));
+        var ok = await Send("api/connection_test", Database("ERP", "УправлениеПредприятием", "2.5.1.1"));
         Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
 
-        var missing = await _server.Send(HttpMethod.Post, "api/connection_test", Database("File=\"/nonexistent\""));
+        var missing = await Send("api/connection_test", Database("File=\"/nonexistent\""));
         Assert.Equal(HttpStatusCode.InternalServerError, missing.StatusCode);
         Assert.Contains("/nonexistent", await missing.Content.ReadAsStringAsync());
     }
@@ -35,14 +49,14 @@ public class InfobaseTests : IClassFixture<Server>
     [InlineData("ERP", "КомплекснаяАвтоматизация", "2.5.1.1")]
     public async Task PriceTypesComeFromTheConfigurationsCatalog(string set, string name, string version)
     {
-        var answer = await _server.Post("api/get_price_types", Database(set, name, version));
+        var answer = await _server.Post("api/get_price_types", Database(set, name, version), "admin", "admin");
         Assert.Equal($"{{\"{Ids.PriceType}\":\"Розничная\"}}", answer["priceTypes"]!.ToString(Formatting.None));
     }
 
     [Fact]
     public async Task UnsupportedConfigurationIsNamedInTheRefusal()
     {
-        var response = await _server.Send(HttpMethod.Post, "api/get_price_types", Database("ERP", "Склад", "1.0.1.1"));
+        var response = await Send("api/get_price_types", Database("ERP", "Склад", "1.0.1.1"));
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Equal("Конфигурация \"Склад\" (Склад) не поддерживается!", await response.Content.ReadAsStringAsync());
     }
@@ -56,7 +70,7 @@ public class InfobaseTests : IClassFixture<Server>
     [InlineData("TP7", "ТорговоеПредприятие7", "7.0.1.1", "{" + Store + "}")]
     public async Task StoresComeFromTheConfigurationsCatalog(string set, string name, string version, string stores)
     {
-        var answer = await _server.Post("api/get_stores", Database(set, name, version));
+        var answer = await _server.Post("api/get_stores", Database(set, name, version), "admin", "admin");
         Assert.Equal(stores, answer["stores"]!.ToString(Formatting.None));
     }
 
@@ -65,7 +79,7 @@ public class InfobaseTests : IClassFixture<Server>
     [InlineData("Retail2", "Розница", "4.0.1.1")]
     public async Task StoresAreRefusedWhereTheConfigurationHasNone(string set, string name, string version)
     {
-        var response = await _server.Send(HttpMethod.Post, "api/get_stores", Database(set, name, version));
+        var response = await Send("api/get_stores", Database(set, name, version));
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Equal("Выбор Склада/Магазина не поддерживается в этой конфигурации!", await response.Content.ReadAsStringAsync());
     }
