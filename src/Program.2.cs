@@ -43,7 +43,7 @@ namespace PriceChecker1CServer
 
 				dynamic selection = query.Выполнить().Выбрать();
 				
-				while (selection.Следующий == true)
+				while (selection.Следующий() == true)
 				{
 					// Add throws on a repeated identifier, which discards the whole list; the
 					// finally block still releases the connection.

@@ -72,7 +72,7 @@ namespace PriceChecker1CServer
 
                 dynamic objs = oQuery.Выполнить().Выбрать();
 
-                while (objs.Следующий == true)
+                while (objs.Следующий() == true)
                 {
                     // Add throws on a duplicate key, so two records with the same identifier abort
                     // the whole load.

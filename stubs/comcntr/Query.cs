@@ -39,7 +39,7 @@ namespace Comcntr
         public Selection Выбрать() => new(_rows);
     }
 
-    /// <summary>Следующий moves to the next row, whether it is called or read; then the row's fields by name.</summary>
+    /// <summary>Следующий() moves to the next row; then the row's fields by name. Read as a field, Следующий is not found.</summary>
     public class Selection : DynamicObject
     {
         private readonly List<Record> _rows;
@@ -51,11 +51,7 @@ namespace Comcntr
 
         public override bool TryGetMember(GetMemberBinder binder, out object? result)
         {
-            if (binder.Name == "Следующий")
-            {
-                result = Next();
-            }
-            else if (_index < 0 || _index >= _rows.Count || !_rows[_index].TryGetValue(binder.Name, out result))
+            if (_index < 0 || _index >= _rows.Count || !_rows[_index].TryGetValue(binder.Name, out result))
             {
                 throw new Exception($"Поле не найдено \"{binder.Name}\"");
             }
