@@ -94,7 +94,7 @@ namespace PriceChecker1CServer
                     query.Параметры.Вставить("Номенклатура", result.Номенклатура);
                     result = query.Выполнить().Выбрать();
                     // If the item has no stock row, "0" is reported instead of an empty value.
-                    dynamic resultRow = result.Следующий() == true ? _1CConn.String(result.Quantity) ?? "" : "0";
+                    dynamic resultRow = result.Следующий() == true ? _1CConn.String(SumQuantity(result)) ?? "" : "0";
                     quantity = "Остаток: " + resultRow;
                 }
             }

@@ -83,7 +83,7 @@ namespace PriceChecker1CServer
 					// before this line.
 					result = query1.Выполнить().Выбрать();
 					// No balance row yields "Остаток: 0" instead of an empty string.
-					quantity = (String)("Остаток: " + (result.Следующий() ? (_1CConn.String(result.Quantity) ?? "") : "0"));
+					quantity = (String)("Остаток: " + (result.Следующий() ? (_1CConn.String(SumQuantity(result)) ?? "") : "0"));
 				}
 			}
 			else

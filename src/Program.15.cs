@@ -75,7 +75,7 @@ namespace PriceChecker1CServer
                     dynamic ВыборкаОстатков2 = ВыборкаОстатков.Выполнить().Выбрать();
                     // An item with no balance row is reported as "0" after the same label, not
                     // left empty.
-                    quantity = "Остаток: " + (ВыборкаОстатков2.Следующий() == true ? _1CConn.String(ВыборкаОстатков2.Quantity) ?? "" : "0" );
+                    quantity = "Остаток: " + (ВыборкаОстатков2.Следующий() == true ? _1CConn.String(SumQuantity(ВыборкаОстатков2)) ?? "" : "0" );
                 }
             }
             else

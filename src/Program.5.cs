@@ -247,5 +247,17 @@ namespace PriceChecker1CServer
 
             return (sku, weight);
         }
+
+        private static dynamic SumQuantity(dynamic selection)
+        {
+            // The balance of the current row and of every row after it: a balance query without a
+            // store gives a row for each warehouse.
+            dynamic total = selection.Quantity;
+            while (selection.Следующий() == true)
+            {
+                total += selection.Quantity;
+            }
+            return total;
+        }
     }
 }

@@ -102,7 +102,7 @@ namespace PriceChecker1CServer
 					productQuantityQuery.Параметры.Вставить("Номенклатура", productInfoQueryResult.Номенклатура);
 					dynamic productQuantityQueryResult = productQuantityQuery.Выполнить().Выбрать();
 					// With no balance row the quantity shows "0".
-					quantity =  "Остаток: " + (productQuantityQueryResult.Следующий() == true ? _1CConn.String(productQuantityQueryResult.Quantity) ?? "" : "0");
+					quantity =  "Остаток: " + (productQuantityQueryResult.Следующий() == true ? _1CConn.String(SumQuantity(productQuantityQueryResult)) ?? "" : "0");
 				}
 			}
 			else

@@ -107,7 +107,7 @@ namespace PriceChecker1CServer
 
 					// A product with no balance row is reported as zero stock.
 					if(quantitySelection.Следующий() == true){
-						quantity = quantityText + (_1CConn.String(quantitySelection.Quantity) ?? "");
+						quantity = quantityText + (_1CConn.String(SumQuantity(quantitySelection)) ?? "");
 					}else{
 						quantity = quantityText + "0";
 					}

@@ -70,10 +70,16 @@ public class ProductInfoTests
         Assert.Equal(message, (string?)answer["message"]);
     }
 
-    [Fact]
-    public async Task QuantityWithoutAStoreSumsAllStores()
+    [Theory]
+    [InlineData("Retail3", "Розница", "3.0.1.1")]
+    [InlineData("Retail2", "Розница", "2.3.1.1")]
+    [InlineData("UT", "УправлениеТорговлей", "11.5.1.1")]
+    [InlineData("UT10", "УправлениеТорговлей", "10.3.1.1")]
+    [InlineData("Dalion", "ДАЛИОНТренд", "4.0.1.1")]
+    [InlineData("Dalion", "ДАЛИОНУправлениеМагазиномЛайт", "1.0.1.1")]
+    public async Task QuantityWithoutAStoreSumsAllStores(string set, string name, string version)
     {
-        var settings = Server.Settings("Retail3", "Розница", "3.0.1.1");
+        var settings = Server.Settings(set, name, version);
         settings["StoreId"] = "";
         var answer = await Lookup(settings, Barcode);
         Assert.Equal("Остаток: 34", (string?)answer["product"]!["quantity"]);
