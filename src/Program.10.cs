@@ -54,9 +54,9 @@ namespace PriceChecker1CServer
                 else
                 {
                     // The stored price is per unit of weight, so it is scaled by the weight taken
-                    // from the barcode. The result is not rounded.
+                    // from the barcode. The result is rounded to a money amount.
                     double total = result.Цена * weight;
-                    price = total.ToString().Replace(",", ".").Replace("\u00A0", "");
+                    price = Math.Round(total, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
                 }
 
                 if (_1CConn.ЗначениеЗаполнено(result.Номенклатура.ОсновноеИзображение))

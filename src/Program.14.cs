@@ -46,7 +46,7 @@ namespace PriceChecker1CServer
 				}
 				else
 				{
-					price = ((double)(result.Цена * by)).ToString().Replace(",", ".").Replace("\u00A0", "");
+					price = Math.Round((double)(result.Цена * by), 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
 				}
 
 				dynamic query0 = _1CConn.NewObject("Запрос");

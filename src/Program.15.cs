@@ -57,7 +57,7 @@ namespace PriceChecker1CServer
                 else
                 {
                     double cena = Выбрать.Цена * priceFactor;
-                    price = cena.ToString().Replace(",", ".").Replace("\u00A0", "");
+                    price = Math.Round(cena, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
                 }
                 
                 if(Settings.ShowProductQuantity) {

@@ -76,7 +76,7 @@ namespace PriceChecker1CServer
 					// 0.4 gives 100.
 					extractedPrice = (productInfoQueryResult.Цена * extractedWeightRub);
 					// double.ToString follows the current culture, so the same cleanup applies.
-					price = extractedPrice.ToString().Replace(",",".").Replace((char)160 + "","");
+					price = Math.Round(extractedPrice, 2, MidpointRounding.AwayFromZero).ToString().Replace(",",".").Replace((char)160 + "","");
 				}
 				// The attribute is checked first so that reading ФайлКартинки doesn't fail when
 				// the catalog has no such attribute.

@@ -88,7 +88,7 @@ public partial class Program
                 double qq = queryResult.Цена * weight;
                 // ToString follows the current culture, so the decimal comma is turned into a dot
                 // and non-breaking group separators are removed, as in the non-weighed branch.
-                price = qq.ToString().Replace(",", ".").Replace("\u00A0", "");
+                price = Math.Round(qq, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
             }
 
             dynamic request3 = _1CConn.NewObject("Запрос");

@@ -93,7 +93,7 @@ namespace PriceChecker1CServer
                     // For weight items the stored unit price is multiplied by the weight read from
                     // the barcode.
                     double pd = (double)(res.Цена * weight);
-                    price = pd.ToString().Replace(",", ".").Replace("\u00A0", "");
+                    price = Math.Round(pd, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
                 }
 
                 // The picture is read only when the item has this attribute and it is filled.

@@ -59,7 +59,7 @@ namespace PriceChecker1CServer
 					// The register price is multiplied by the weight from the barcode: a price of
 					// 200 and a weight of 0.5 give 100.
 					double weighted_item_total_price = selection.Цена * weighted_item_weight; 
-					price = weighted_item_total_price.ToString().Replace(",", ".").Replace("\u00A0", "");
+					price = Math.Round(weighted_item_total_price, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
 				}
 
 				if (imageFromAttach) {

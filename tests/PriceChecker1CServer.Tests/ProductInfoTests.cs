@@ -51,10 +51,11 @@ public class ProductInfoTests
     [InlineData("UT10", "УправлениеТорговлей", "10.3.1.1")]
     public async Task WeightBarcodePricesTheWeightReadFromIt(string set, string name, string version)
     {
-        // Item code 12345, 400 g of a product at 250 a kilogram.
-        var answer = await Lookup(Server.Settings(set, name, version), "2112345004000");
+        // Item code 12345, 1001 g of a product at 250 a kilogram: a money amount, though the
+        // product in binary is 250.24999999999997.
+        var answer = await Lookup(Server.Settings(set, name, version), "2112345010010");
         Assert.Equal("Сыр", (string?)answer["product"]!["name"]);
-        Assert.Equal("100", (string?)answer["product"]!["price"]);
+        Assert.Equal("250.25", (string?)answer["product"]!["price"]);
     }
 
     [Theory]
