@@ -190,7 +190,7 @@ namespace PriceChecker1CServer.Controllers
                 startInfo.ArgumentList.Add(request.Platform);
                 startInfo.ArgumentList.Add(Program.GetConnectionString(request.DbPath, request.DbUser, request.DbPassword));
                 
-                var process = Process.Start(startInfo);
+                using var process = Process.Start(startInfo);
                 var error = process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 if (process.ExitCode != 0)

@@ -80,7 +80,17 @@ namespace PriceChecker1CServer
             // Get1CInstance.
             _1CApp = Get1CInstance(GetConnectorName(Settings.Platform, false));
 
-            _1CConn = _1CApp.Connect(connectionString);
+            try
+            {
+                _1CConn = _1CApp.Connect(connectionString);
+            }
+            catch
+            {
+                // Disconnect releases nothing without a connection, so the connector is released here.
+                ReleaseComObjectSafe(_1CApp);
+                _1CApp = null;
+                throw;
+            }
 
             Logger.Info($"Connect to {logConnectionString} succeeded");
         }
@@ -454,6 +464,7 @@ namespace PriceChecker1CServer
                         if (obj != null)
                         {
                             registered = true;
+                            ReleaseComObjectSafe(obj);
                         }
                     }
                 }
