@@ -129,14 +129,14 @@ namespace PriceChecker1CServer.Pages
             Program.Settings.ProcessWeightBarcode = processWeightBarcode ?? false;
             Program.Settings.ShowProductInfo = showProductInfo ?? false;
             Program.Settings.ShowProductQuantity = showProductQuantity ?? false;
-            Program.Settings.DBTimeout = dbTimeout ?? 3600;
+            Program.Settings.DBTimeout = dbTimeout ?? Program._Settings.DefaultDBTimeout;
 
             Program.Settings.APIUser = apiUser ?? "";
             Program.Settings.APIPassword = apiPassword ?? "";
 
-            Program.Settings.ServerPort = serverPort ?? 9090;
-            Program.Settings.ServerUser = serverUser ?? "admin";
-            Program.Settings.ServerPassword = serverPassword ?? "admin";
+            Program.Settings.ServerPort = serverPort ?? Program._Settings.DefaultServerPort;
+            Program.Settings.ServerUser = serverUser ?? Program._Settings.DefaultServerUser;
+            Program.Settings.ServerPassword = serverPassword ?? Program._Settings.DefaultServerPassword;
             Program.Settings.ServerLogDebug = serverLogDebug ?? false;
 
             Program.SaveSettings();
