@@ -14,15 +14,12 @@ namespace PriceChecker1CServer
     using Microsoft.Extensions.DependencyInjection;
     using Microsoft.Extensions.FileProviders;
     using Microsoft.CSharp.RuntimeBinder;
-    using System.ServiceProcess;
     using Microsoft.Extensions.Hosting;
     using Microsoft.Extensions.Hosting.WindowsServices;
 
     using System.Security.Cryptography.X509Certificates;
     using Microsoft.AspNetCore.Server.Kestrel.Core;
     using Microsoft.Extensions.Configuration;
-    using Microsoft.Extensions.DependencyInjection;
-    using Microsoft.AspNetCore.Builder;
     using Microsoft.AspNetCore.Server.Kestrel.Https;
 
 
