@@ -9,7 +9,7 @@ namespace PriceChecker1CServer
 		{
 			dynamic connector1C = null;
 			dynamic connection = null;
-			Dictionary<string, string> valuesata = new();
+			Dictionary<string, string> priceTypes = new();
 
 			try
 			{
@@ -47,7 +47,7 @@ namespace PriceChecker1CServer
 				{
 					// Add throws on a repeated identifier, which discards the whole list; the
 					// finally block still releases the connection.
-					valuesata.Add(connection.String(selection.Ссылка.УникальныйИдентификатор()), selection.Наименование);
+					priceTypes.Add(connection.String(selection.Ссылка.УникальныйИдентификатор()), selection.Наименование);
 				}
 			}
 			finally
@@ -61,7 +61,7 @@ namespace PriceChecker1CServer
 				GC.Collect();
 			}
 
-			return valuesata;
+			return priceTypes;
 		}
 	}
 }

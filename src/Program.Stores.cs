@@ -12,16 +12,16 @@ namespace PriceChecker1CServer
         /// </summary>
         public static Dictionary<string, string> GetStores(string platform, string connectionString)
         {
-            dynamic? oAddIn = null;
+            dynamic? oConnector = null;
             dynamic? oConnection = null;
 
             Dictionary<string, string> dict = new Dictionary<string, string>();
 
             try
             {
-                oAddIn = Get1CInstance(GetConnectorName(platform, false));
+                oConnector = Get1CInstance(GetConnectorName(platform, false));
 
-                oConnection = oAddIn.Connect(connectionString);                
+                oConnection = oConnector.Connect(connectionString);                
                 (string configurationSynonym, int version, int, string) conf = Get1CConfigurationInfo(oConnection);
 
                 dynamic oQuery = oConnection.NewObject("Запрос");
@@ -70,22 +70,22 @@ namespace PriceChecker1CServer
                         throw new Exception("Выбор Склада/Магазина не поддерживается в этой конфигурации!");
                 }
 
-                dynamic objs = oQuery.Выполнить().Выбрать();
+                dynamic oSelection = oQuery.Выполнить().Выбрать();
 
-                while (objs.Следующий() == true)
+                while (oSelection.Следующий() == true)
                 {
                     // Add throws on a duplicate key, so two records with the same identifier abort
                     // the whole load.
-                    dict.Add(oConnection.String(objs.Ссылка.УникальныйИдентификатор()), objs.Наименование);
+                    dict.Add(oConnection.String(oSelection.Ссылка.УникальныйИдентификатор()), oSelection.Наименование);
                 }
 
             }
             finally
             {
-                // The connection is released before the add-in that created it. This also runs
+                // The connection is released before the connector that created it. This also runs
                 // when a query throws.
                 ReleaseComObjectSafe(oConnection);
-                ReleaseComObjectSafe(oAddIn);
+                ReleaseComObjectSafe(oConnector);
 
                 // Collecting, waiting for finalizers, then collecting again frees the COM wrappers
                 // still held by dynamic locals, plus objects freed only by those finalizers,
