@@ -204,14 +204,14 @@ namespace PriceChecker1CServer
                 throw new Exception($"Конфигурация \"{name}\" ({configNameEN}) не поддерживается!");
             }
 
-            var verarr = configVersion.Split(".");
-            int a = 0;
-            int b = 0;
+            var versionParts = configVersion.Split(".");
+            int major = 0;
+            int minor = 0;
 
-            if (verarr.Length >= 4)
+            if (versionParts.Length >= 4)
             {
-                int.TryParse(verarr[0], out a);
-                int.TryParse(verarr[1], out b);
+                int.TryParse(versionParts[0], out major);
+                int.TryParse(versionParts[1], out minor);
             }
 
             // The ruble is the default. Any name containing the Kazakhstan or Belarus suffix
@@ -227,7 +227,7 @@ namespace PriceChecker1CServer
                 валюта = "Br";
             }
 
-            return (configName, a, b, валюта);
+            return (configName, major, minor, валюта);
         }
 
         private static (int sku, double weight) GetSkuAndWeight(string barcode)
