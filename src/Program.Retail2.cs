@@ -19,18 +19,18 @@ namespace PriceChecker1CServer
 			image = "";
             description = "";
 			quantity = "";
-			bool needApplyQuantityJM = false;
+			bool isWeightBarcode = false;
 			int sku = 0;
-			double extractedWeightRub = 0;
+			double extractedWeight = 0;
             if (Settings.ProcessWeightBarcode && barcode.StartsWith('2'))
 			{
                 var prefix = (int)_1CConn.Константы.ПрефиксВнутреннегоШтрихкодаВесовогоТовара.Получить();
                 // A barcode is a weight barcode only if it is '2' followed by the configured
                 // prefix; any other barcode starting with '2' uses the plain barcode lookup.
-                needApplyQuantityJM = barcode.StartsWith("2" + prefix);				
+                isWeightBarcode = barcode.StartsWith("2" + prefix);				
 			}
 			dynamic productInfoQuery = _1CConn.NewObject("Запрос");
-			if (!needApplyQuantityJM)
+			if (!isWeightBarcode)
 			{
 				productInfoQuery.Текст = @"
 			ВЫБРАТЬ Цены.Номенклатура,
@@ -38,34 +38,34 @@ namespace PriceChecker1CServer
 				 ИЗ РегистрСведений.ЦеныНоменклатуры.СрезПоследних() КАК Цены  
          СОЕДИНЕНИЕ РегистрСведений.Штрихкоды КАК Штрих ПО Цены.Номенклатура = Штрих.Владелец
 				ГДЕ Цены.ВидЦены.Ссылка = &ВидЦены И Штрих.Штрихкод = &Штрихкод";
-				object виргСсылка = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
-                object прСсылка = _1CConn.Справочники.ВидыЦен.ПолучитьСсылку(виргСсылка);				
-				productInfoQuery.Параметры.Вставить("ВидЦены", прСсылка);
+				object priceTypeGuid = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
+                object priceTypeRef = _1CConn.Справочники.ВидыЦен.ПолучитьСсылку(priceTypeGuid);				
+				productInfoQuery.Параметры.Вставить("ВидЦены", priceTypeRef);
 				productInfoQuery.Параметры.Вставить("Штрихкод", barcode);
 			}
 			else
 			{
-				(sku, extractedWeightRub) = GetSkuAndWeight(barcode);
+				(sku, extractedWeight) = GetSkuAndWeight(barcode);
 				productInfoQuery.Текст = @"
 			ВЫБРАТЬ Цены.Номенклатура,
 					Цены.Цена КАК Цена
 				 ИЗ РегистрСведений.ЦеныНоменклатуры.СрезПоследних() КАК Цены  
          СОЕДИНЕНИЕ РегистрСведений.КодыТоваровSKU КАК КодыТоваров ПО Цены.Номенклатура = КодыТоваров.Номенклатура
 				ГДЕ Цены.ВидЦены.Ссылка = &ВидЦены И КодыТоваров.SKU = &SKU И Цены.Номенклатура.Весовой";
-                object виргСсылка = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
-                object прСсылка = _1CConn.Справочники.ВидыЦен.ПолучитьСсылку(виргСсылка);				
-				productInfoQuery.Параметры.Вставить("ВидЦены", прСсылка);
+                object priceTypeGuid = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
+                object priceTypeRef = _1CConn.Справочники.ВидыЦен.ПолучитьСсылку(priceTypeGuid);				
+				productInfoQuery.Параметры.Вставить("ВидЦены", priceTypeRef);
 				productInfoQuery.Параметры.Вставить("SKU", sku);
 			}
 			dynamic productInfoQueryResult = productInfoQuery.Выполнить().Выбрать();
 			// Only the first matching price row is used.
 			if (productInfoQueryResult.Следующий() == true)
 			{
-				name = (string)(_1CConn.String(productInfoQueryResult.Номенклатура) ?? "");
+				name = _1CConn.String(productInfoQueryResult.Номенклатура) ?? "";
                 double extractedPrice;
-				if (!needApplyQuantityJM)
+				if (!isWeightBarcode)
 				{
-					price = (string)(_1CConn.String(productInfoQueryResult.Цена) ?? "");
+					price = _1CConn.String(productInfoQueryResult.Цена) ?? "";
 					// Turns 1C number text into a dot decimal with char 160 group separators
 					// removed, e.g. "1 234,50" becomes "1234.50".
 					price = price.Replace(",",".").Replace((char)160 + "","");
@@ -74,7 +74,7 @@ namespace PriceChecker1CServer
 				{
 					// The unit price is scaled by the value decoded from the barcode, e.g. 250 ×
 					// 0.4 gives 100.
-					extractedPrice = (productInfoQueryResult.Цена * extractedWeightRub);
+					extractedPrice = (productInfoQueryResult.Цена * extractedWeight);
 					// double.ToString follows the current culture, so the same cleanup applies.
 					price = Math.Round(extractedPrice, 2, MidpointRounding.AwayFromZero).ToString().Replace(",",".").Replace((char)160 + "","");
 				}
@@ -84,10 +84,10 @@ namespace PriceChecker1CServer
 				if (isProductHavePicture && _1CConn.ЗначениеЗаполнено(productInfoQueryResult.Номенклатура.ФайлКартинки))
 				{
 					dynamic binaryData = _1CConn.РаботаСФайлами.ДвоичныеДанныеФайла(productInfoQueryResult.Номенклатура.ФайлКартинки);
-					image = (string)_1CConn.Base64Строка(binaryData);
+					image = _1CConn.Base64Строка(binaryData);
 				}
 				if(Settings.ShowProductInfo)
-					description = (string)(_1CConn.String(productInfoQueryResult.Номенклатура.Описание) ?? "");
+					description = _1CConn.String(productInfoQueryResult.Номенклатура.Описание) ?? "";
 				if(Settings.ShowProductQuantity){
 					dynamic productQuantityQuery = _1CConn.NewObject("Запрос");
 					if(!string.IsNullOrWhiteSpace(Settings.StoreId)){
