@@ -18,7 +18,7 @@ public partial class Program
         description = "";
         quantity = "";
 
-        var x = false;
+        var isWeightBarcode = false;
         int sku = 0;
         double weight = 0;
         dynamic priceTypeId = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
@@ -34,15 +34,15 @@ public partial class Program
             {
                 int prefixWeightSKU = queryResult2.ПрефиксВесовогоТовара;
                 // Weight handling applies only when a non-deleted exchange rule for this price
-                // type exists; otherwise x stays false and the code falls back to an ordinary
-                // barcode lookup.
-                x = barcode.StartsWith("2" + prefixWeightSKU.ToString());
+                // type exists; otherwise isWeightBarcode stays false and the code falls back to
+                // an ordinary barcode lookup.
+                isWeightBarcode = barcode.StartsWith("2" + prefixWeightSKU.ToString());
             }
         }
 
         dynamic request = _1CConn.NewObject("Запрос");
 
-        if (!x)
+        if (!isWeightBarcode)
         {
             request.Текст = @"
 			ВЫБРАТЬ Цены.Номенклатура,
@@ -75,7 +75,7 @@ public partial class Program
         {
             name = _1CConn.String(queryResult.Номенклатура) ?? "";
 
-            if (!x)
+            if (!isWeightBarcode)
             {
                 price = _1CConn.String(queryResult.Цена) ?? "";
 
@@ -85,10 +85,10 @@ public partial class Program
             {
                 // The stored price is per unit of weight, so a price of 250 and a weight of 0.4
                 // give 100.
-                double qq = queryResult.Цена * weight;
+                double weightPrice = queryResult.Цена * weight;
                 // ToString follows the current culture, so the decimal comma is turned into a dot
                 // and non-breaking group separators are removed, as in the non-weighed branch.
-                price = Math.Round(qq, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
+                price = Math.Round(weightPrice, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
             }
 
             dynamic request3 = _1CConn.NewObject("Запрос");
