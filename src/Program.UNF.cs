@@ -35,13 +35,13 @@ namespace PriceChecker1CServer
             //Если штрихкод весовой, получим из справочника префикс весовых товаров
             if (Settings.ProcessWeightBarcode && barcode.StartsWith('2'))
             {
-                dynamic RequestF = _1CConn.NewObject("Запрос");
-                RequestF.Текст = @"ВЫБРАТЬ ПрефиксВесовогоТовара ИЗ Справочник.ПравилаОбменаСПодключаемымОборудованиемOffline ГДЕ ВидЦеныНоменклатуры = &ВидЦены И НЕ ПометкаУдаления";
-                RequestF.Параметры.Вставить("ВидЦены", priceType);
-                dynamic resF = RequestF.Выполнить().Выбрать();
-                if (resF.Следующий() == true)
+                dynamic prefixRequest = _1CConn.NewObject("Запрос");
+                prefixRequest.Текст = @"ВЫБРАТЬ ПрефиксВесовогоТовара ИЗ Справочник.ПравилаОбменаСПодключаемымОборудованиемOffline ГДЕ ВидЦеныНоменклатуры = &ВидЦены И НЕ ПометкаУдаления";
+                prefixRequest.Параметры.Вставить("ВидЦены", priceType);
+                dynamic prefixResult = prefixRequest.Выполнить().Выбрать();
+                if (prefixResult.Следующий() == true)
                 {
-                    prefix = resF.ПрефиксВесовогоТовара;
+                    prefix = prefixResult.ПрефиксВесовогоТовара;
                     // A barcode counts as a weight barcode only when "2" is followed by the
                     // configured prefix. For example, prefix 5 requires "25…". If no rule row is
                     // found, the barcode is looked up as an ordinary one.
@@ -63,9 +63,7 @@ namespace PriceChecker1CServer
             else
             {
                 var skuWeight = GetSkuAndWeight(barcode);
-                // From here on, prefix holds the item code taken from the barcode rather than the
-                // weight prefix.
-                prefix = skuWeight.sku; weight = skuWeight.weight;
+                weight = skuWeight.weight;
                 request.Текст = @"
 			ВЫБРАТЬ Цены.Номенклатура,
 					Цены.Цена КАК Цена
@@ -73,7 +71,7 @@ namespace PriceChecker1CServer
          СОЕДИНЕНИЕ РегистрСведений.КодыТоваровSKU КАК КодыТоваров ПО Цены.Номенклатура = КодыТоваров.Номенклатура
 				ГДЕ Цены.ВидЦен = &ВидЦены И КодыТоваров.SKU = &SKU И Цены.Номенклатура.Весовой";
                 request.Параметры.Вставить("ВидЦены", priceType);
-                request.Параметры.Вставить("SKU", prefix);
+                request.Параметры.Вставить("SKU", skuWeight.sku);
             }
             dynamic res = request.Выполнить().Выбрать();
 
@@ -92,8 +90,8 @@ namespace PriceChecker1CServer
                 {
                     // For weight items the stored unit price is multiplied by the weight read from
                     // the barcode.
-                    double pd = (double)(res.Цена * weight);
-                    price = Math.Round(pd, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
+                    double weightPrice = res.Цена * weight;
+                    price = Math.Round(weightPrice, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
                 }
 
                 // The picture is read only when the item has this attribute and it is filled.
