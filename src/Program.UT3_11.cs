@@ -43,9 +43,9 @@ namespace PriceChecker1CServer
 				СОЕДИНЕНИЕ РегистрСведений.ШтрихкодыНоменклатуры КАК Штрих ПО Цены.Номенклатура = Штрих.Номенклатура
 						ГДЕ Цены.ВидЦены = &ВидЦены И Штрих.Штрихкод = &Штрихкод";
 			}
-			var PriceType = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
-			var obj = _1CConn.Справочники.ВидыЦен.ПолучитьСсылку(PriceType);
-			_1CQuery.Параметры.Вставить("ВидЦены", obj);
+			var priceTypeId = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
+			var priceType = _1CConn.Справочники.ВидыЦен.ПолучитьСсылку(priceTypeId);
+			_1CQuery.Параметры.Вставить("ВидЦены", priceType);
 			_1CQuery.Параметры.Вставить("Штрихкод", barcode);
 			var selection = _1CQuery.Выполнить().Выбрать();
 			if (selection.Следующий() == true) {
