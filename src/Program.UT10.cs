@@ -35,8 +35,8 @@ namespace PriceChecker1CServer
 	    СОЕДИНЕНИЕ РегистрСведений.Штрихкоды КАК Штрих ПО Цены.Номенклатура = Штрих.Владелец
 	            ГДЕ Цены.ТипЦен = &ВидЦены И Штрих.Штрихкод = &Штрихкод";
 
-            dynamic priceRef = ((dynamic)_1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId));
-            dynamic priceType = _1CConn.Справочники.ТипыЦенНоменклатуры.ПолучитьСсылку(priceRef);
+            dynamic priceTypeId = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
+            dynamic priceType = _1CConn.Справочники.ТипыЦенНоменклатуры.ПолучитьСсылку(priceTypeId);
 
             query.Параметры.Вставить("ВидЦены", priceType);
             query.Параметры.Вставить("Штрихкод", barcode);
@@ -79,8 +79,8 @@ namespace PriceChecker1CServer
                     // Without a store ID, the stock query has no store filter.
                     if (!string.IsNullOrWhiteSpace(Settings.StoreId))
                     {
-                        dynamic refStore = _1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId);
-                        dynamic storeRef = _1CConn.Справочники.Склады.ПолучитьСсылку(refStore);
+                        dynamic storeId = _1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId);
+                        dynamic storeRef = _1CConn.Справочники.Склады.ПолучитьСсылку(storeId);
 
                         query.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ТоварыНаСкладах.Остатки(, ) КАК ТоварыНаСкладахОстатки ГДЕ Номенклатура = &Номенклатура И Склад = &Склад";
 
@@ -94,8 +94,8 @@ namespace PriceChecker1CServer
                     query.Параметры.Вставить("Номенклатура", result.Номенклатура);
                     result = query.Выполнить().Выбрать();
                     // If the item has no stock row, "0" is reported instead of an empty value.
-                    dynamic resultRow = result.Следующий() == true ? _1CConn.String(SumQuantity(result)) ?? "" : "0";
-                    quantity = "Остаток: " + resultRow;
+                    dynamic quantityText = result.Следующий() == true ? _1CConn.String(SumQuantity(result)) ?? "" : "0";
+                    quantity = "Остаток: " + quantityText;
                 }
             }
             else
