@@ -31,8 +31,8 @@ namespace PriceChecker1CServer
             description = "";
             quantity = "";
 
-            dynamic q = _1CConn.NewObject("Запрос");
-            q.Текст = @"
+            dynamic query = _1CConn.NewObject("Запрос");
+            query.Текст = @"
             ВЫБРАТЬ Цены.Номенклатура,
 	                Цены.Цена
                  ИЗ РегистрСведений.ЦеныНоменклатуры.СрезПоследних() КАК Цены
@@ -43,19 +43,19 @@ namespace PriceChecker1CServer
             // before the query compares it.
             var priceTypeUuid = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
             var priceType = _1CConn.Справочники.ТипыЦенНоменклатуры.ПолучитьСсылку(priceTypeUuid);
-            q.Параметры.Вставить("ВидЦены", priceType);
-            q.Параметры.Вставить("Штрихкод", barcode);
+            query.Параметры.Вставить("ВидЦены", priceType);
+            query.Параметры.Вставить("Штрихкод", barcode);
 
-            var dr = q.Выполнить().Выбрать();
+            var selection = query.Выполнить().Выбрать();
             // Only the first matching row is read.
-            if (dr.Следующий() == true)
+            if (selection.Следующий() == true)
             {
-                name = _1CConn.String(dr.Номенклатура) ?? "";
-                price = _1CConn.String(dr.Цена) ?? "";
+                name = _1CConn.String(selection.Номенклатура) ?? "";
+                price = _1CConn.String(selection.Цена) ?? "";
                 price = price.Replace(",", ".").Replace("\u00a0", "");
                 if (Settings.ShowProductInfo)
                 {
-                    description = _1CConn.String(dr.Номенклатура.Описание) ?? "";
+                    description = _1CConn.String(selection.Номенклатура.Описание) ?? "";
                 }
                 if (Settings.ShowProductQuantity)
                 {
