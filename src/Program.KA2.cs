@@ -35,8 +35,8 @@ namespace PriceChecker1CServer
 
             // The configured price type id becomes a catalog reference before it is passed as a
             // query parameter.
-            var ВидТовара = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
-            var ВидЦен = _1CConn.ПолучитьСсылку(_1CConn.Справочники.ВидыЦен, ВидТовара);
+            var ИдентификаторВидаЦен = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
+            var ВидЦен = _1CConn.ПолучитьСсылку(_1CConn.Справочники.ВидыЦен, ИдентификаторВидаЦен);
 
             Запрос.Параметры.Вставить("ВидЦены", ВидЦен);
 
