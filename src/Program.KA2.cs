@@ -36,7 +36,7 @@ namespace PriceChecker1CServer
             // The configured price type id becomes a catalog reference before it is passed as a
             // query parameter.
             var ИдентификаторВидаЦен = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
-            var ВидЦен = _1CConn.ПолучитьСсылку(_1CConn.Справочники.ВидыЦен, ИдентификаторВидаЦен);
+            var ВидЦен = _1CConn.Справочники.ВидыЦен.ПолучитьСсылку(ИдентификаторВидаЦен);
 
             Запрос.Параметры.Вставить("ВидЦены", ВидЦен);
 

@@ -71,8 +71,6 @@ namespace Comcntr
             _ => throw new Exception($"Тип не определен ({type})"),
         };
 
-        public Ref ПолучитьСсылку(CatalogManager manager, object uuid) => manager.ПолучитьСсылку(uuid);
-
         public string String(object? value) => value switch
         {
             null => "",
