@@ -54,10 +54,10 @@ namespace PriceChecker1CServer
 	   СОЕДИНЕНИЕ Справочник.Штрихкоды КАК Штрих ПО Цены.Номенклатура = Штрих.Владелец
 	              ГДЕ Цены.ТипЦен = &ВидЦены И Цены.Склад = &Магазин И Штрих.Наименование = &Штрихкод";
 
-                dynamic priceTypeId = _1CConn.Справочники.ТипыЦен.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId));
-                dynamic storeId = _1CConn.Справочники.Склады.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId));
-                query.Параметры.Вставить("ВидЦены", priceTypeId);
-                query.Параметры.Вставить("Магазин", storeId);
+                dynamic priceType = _1CConn.Справочники.ТипыЦен.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId));
+                dynamic store = _1CConn.Справочники.Склады.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId));
+                query.Параметры.Вставить("ВидЦены", priceType);
+                query.Параметры.Вставить("Магазин", store);
                 query.Параметры.Вставить("Штрихкод", barcode);
 
 
@@ -96,11 +96,11 @@ namespace PriceChecker1CServer
                     query = _1CConn.NewObject("Запрос");
                     if(!string.IsNullOrWhiteSpace(Settings.StoreId))
                     {
-                        dynamic storeId1 = _1CConn.Справочники.Склады.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId));
+                        dynamic storeRef = _1CConn.Справочники.Склады.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId));
                         query.Текст =
                               "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура И Склад = &Склад) КАК ТоварыНаСкладахОстатки";
 
-                        query.Параметры.Вставить("Склад", storeId1);
+                        query.Параметры.Вставить("Склад", storeRef);
                     }
                     else
                     {
