@@ -13,14 +13,13 @@ namespace PriceChecker1CServer
 			description = "";
 			quantity = "";
 
-			var x = false;
-			double by = 0d;
+			var isWeightBarcode = false;
+			double weight = 0d;
 
-			var dd = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
-			dynamic stob = _1CConn.Справочники;
-			var cat = stob.КатегорииЦен.ПолучитьСсылку(dd);
+			var priceTypeId = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
+			var priceCategory = _1CConn.Справочники.КатегорииЦен.ПолучитьСсылку(priceTypeId);
 			dynamic query = _1CConn.NewObject("Запрос");
-			if (!x)
+			if (!isWeightBarcode)
 			{
 				query.Текст = @"
 			ВЫБРАТЬ Цены.Номенклатура,
@@ -28,7 +27,7 @@ namespace PriceChecker1CServer
 				 ИЗ РегистрСведений.ЦеныНоменклатуры.СрезПоследних() КАК Цены  
          СОЕДИНЕНИЕ РегистрСведений.ШтрихкодыНоменклатуры КАК Штрих ПО Цены.Номенклатура = Штрих.Номенклатура
 				ГДЕ Цены.КатегорияЦен = &ВидЦены И Штрих.Штрихкод = &Штрихкод";
-				query.Параметры.Вставить("ВидЦены", cat);
+				query.Параметры.Вставить("ВидЦены", priceCategory);
 				query.Параметры.Вставить("Штрихкод", barcode);
 			}
 
@@ -36,54 +35,54 @@ namespace PriceChecker1CServer
 			// Only the first matching row is used.
 			if (result.Следующий())
 			{
-				name = (String)(_1CConn.String(result.Номенклатура) ?? "");
-				if (!x)
+				name = _1CConn.String(result.Номенклатура) ?? "";
+				if (!isWeightBarcode)
 				{
-					price = (String)(_1CConn.String(result.Цена) ?? "");
+					price = _1CConn.String(result.Цена) ?? "";
 					// Drops the decimal comma and no-break group spaces, e.g. "1 234,50" becomes
 					// "1234.50".
 					price = price.Replace(",", ".").Replace("\u00A0", "");
 				}
 				else
 				{
-					price = Math.Round((double)(result.Цена * by), 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
+					price = Math.Round((double)(result.Цена * weight), 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
 				}
 
-				dynamic query0 = _1CConn.NewObject("Запрос");
+				dynamic imageQuery = _1CConn.NewObject("Запрос");
 
 				// Only one attached file not marked for deletion becomes the image, sent as
 				// base64.
-				query0.Текст = "ВЫБРАТЬ\tПЕРВЫЕ 1 Ссылка ИЗ Справочник.НоменклатураПрисоединенныеФайлы ГДЕ ВладелецФайла = &Владелец И НЕ ПометкаУдаления";
-				query0.Параметры.Вставить("Владелец", result.Номенклатура.Ссылка);
-				dynamic result0 = query0.Выполнить().Выбрать();
-				if (result0.Следующий())
+				imageQuery.Текст = "ВЫБРАТЬ\tПЕРВЫЕ 1 Ссылка ИЗ Справочник.НоменклатураПрисоединенныеФайлы ГДЕ ВладелецФайла = &Владелец И НЕ ПометкаУдаления";
+				imageQuery.Параметры.Вставить("Владелец", result.Номенклатура.Ссылка);
+				dynamic imageResult = imageQuery.Выполнить().Выбрать();
+				if (imageResult.Следующий())
 				{
-					dynamic file = _1CConn.РаботаСФайлами.ДвоичныеДанныеФайла(result0.Ссылка);
-					image = (String)_1CConn.Base64Строка(file);
+					dynamic file = _1CConn.РаботаСФайлами.ДвоичныеДанныеФайла(imageResult.Ссылка);
+					image = _1CConn.Base64Строка(file);
 
 				}
 				if (Settings.ShowProductInfo)
-					description = (String)(_1CConn.String(result.Номенклатура.Описание) ?? "");
+					description = _1CConn.String(result.Номенклатура.Описание) ?? "";
 				if (Settings.ShowProductQuantity)
 				{
-					dynamic query1 = _1CConn.NewObject("Запрос");
+					dynamic quantityQuery = _1CConn.NewObject("Запрос");
 					// A blank StoreId sums stock over all warehouses.
 					if (!string.IsNullOrWhiteSpace(Settings.StoreId))
 					{
-						var id = _1CConn.Справочники.Склады.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId));
-						query1.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура И Склад = &Склад)";
-						query1.Параметры.Вставить("Склад", id);
+						var store = _1CConn.Справочники.Склады.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId));
+						quantityQuery.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура И Склад = &Склад)";
+						quantityQuery.Параметры.Вставить("Склад", store);
 					}
 					else
 					{
-						query1.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура)";
+						quantityQuery.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура)";
 					}
-					query1.Параметры.Вставить("Номенклатура", result.Номенклатура);
+					quantityQuery.Параметры.Вставить("Номенклатура", result.Номенклатура);
 					// Reusing result discards the price row, so anything read from it must come
 					// before this line.
-					result = query1.Выполнить().Выбрать();
+					result = quantityQuery.Выполнить().Выбрать();
 					// No balance row yields "Остаток: 0" instead of an empty string.
-					quantity = (String)("Остаток: " + (result.Следующий() ? (_1CConn.String(SumQuantity(result)) ?? "") : "0"));
+					quantity = "Остаток: " + (result.Следующий() ? (_1CConn.String(SumQuantity(result)) ?? "") : "0");
 				}
 			}
 			else
