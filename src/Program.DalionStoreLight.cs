@@ -26,12 +26,12 @@ namespace PriceChecker1CServer
             description = "";
             quantity = "";
 
-            dynamic catalog = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
-            dynamic Ссылка = _1CConn.Справочники.КатегорииЦен.ПолучитьСсылку(catalog);
+            dynamic priceTypeId = _1CConn.NewObject("УникальныйИдентификатор", Settings.PriceTypeId);
+            dynamic Ссылка = _1CConn.Справочники.КатегорииЦен.ПолучитьСсылку(priceTypeId);
             dynamic Запрос = _1CConn.NewObject("Запрос");
-            bool serverMode = false;
-            double priceFactor = 0d;
-            if (!serverMode)
+            bool isWeightBarcode = false;
+            double weight = 0d;
+            if (!isWeightBarcode)
             {
                 Запрос.Текст = @"
 			ВЫБРАТЬ Цены.Номенклатура,
@@ -43,39 +43,39 @@ namespace PriceChecker1CServer
                 Запрос.Параметры.Вставить("Штрихкод", barcode);
             }
 
-            dynamic Выбрать = Запрос.Выполнить().Выбрать();
+            dynamic Выборка = Запрос.Выполнить().Выбрать();
 
             // Only the first row is read, even when several rows match the barcode.
-            if (Выбрать.Следующий() == true)
+            if (Выборка.Следующий() == true)
             {
-                name = _1CConn.String(Выбрать.Номенклатура) ?? "";
-                if (!serverMode)
+                name = _1CConn.String(Выборка.Номенклатура) ?? "";
+                if (!isWeightBarcode)
                 {
-                    price = _1CConn.String(Выбрать.Цена) ?? "";
+                    price = _1CConn.String(Выборка.Цена) ?? "";
                     price = price.Replace(",", ".").Replace("\u00A0", "");
                 }
                 else
                 {
-                    double cena = Выбрать.Цена * priceFactor;
-                    price = Math.Round(cena, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
+                    double weightPrice = Выборка.Цена * weight;
+                    price = Math.Round(weightPrice, 2, MidpointRounding.AwayFromZero).ToString().Replace(",", ".").Replace("\u00A0", "");
                 }
                 
                 if(Settings.ShowProductQuantity) {
-                    dynamic ВыборкаОстатков = _1CConn.NewObject("Запрос");
+                    dynamic ЗапросОстатков = _1CConn.NewObject("Запрос");
                     // A blank StoreId drops the warehouse condition, so the balance query filters
                     // by item only.
                     if(!String.IsNullOrWhiteSpace(Settings.StoreId)) {
                         dynamic Склад = _1CConn.Справочники.Склады.ПолучитьСсылку(_1CConn.NewObject("УникальныйИдентификатор", Settings.StoreId));
-                        ВыборкаОстатков.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура И Склад = &Склад)";
-                        ВыборкаОстатков.Параметры.Вставить("Склад", Склад);
+                        ЗапросОстатков.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура И Склад = &Склад)";
+                        ЗапросОстатков.Параметры.Вставить("Склад", Склад);
                     } else {
-                        ВыборкаОстатков.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура)";
+                        ЗапросОстатков.Текст = "ВЫБРАТЬ КоличествоОстаток КАК Quantity ИЗ РегистрНакопления.ОстаткиНоменклатуры.Остатки(, Номенклатура = &Номенклатура)";
                     }
-                    ВыборкаОстатков.Параметры.Вставить("Номенклатура", Выбрать.Номенклатура);
-                    dynamic ВыборкаОстатков2 = ВыборкаОстатков.Выполнить().Выбрать();
+                    ЗапросОстатков.Параметры.Вставить("Номенклатура", Выборка.Номенклатура);
+                    dynamic ВыборкаОстатков = ЗапросОстатков.Выполнить().Выбрать();
                     // An item with no balance row is reported as "0" after the same label, not
                     // left empty.
-                    quantity = "Остаток: " + (ВыборкаОстатков2.Следующий() == true ? _1CConn.String(SumQuantity(ВыборкаОстатков2)) ?? "" : "0" );
+                    quantity = "Остаток: " + (ВыборкаОстатков.Следующий() == true ? _1CConn.String(SumQuantity(ВыборкаОстатков)) ?? "" : "0" );
                 }
             }
             else
