@@ -100,18 +100,18 @@ namespace PriceChecker1CServer
         {
             // Declared outside the try so the finally can release whichever objects were created.
             // Anything not yet created stays null.
-            dynamic connector = null, cs = null;
+            dynamic connector = null, connection = null;
             try
             {
                 string connectorClass = GetConnectorName(platform, true);
                 connector = Get1CInstance(connectorClass);
-                cs = connector.Connect(connectionString);
-                Get1CConfigurationInfo(cs);
+                connection = connector.Connect(connectionString);
+                Get1CConfigurationInfo(connection);
             }
             finally
             {
                 // Releases the connection before the connector that created it.
-                ReleaseComObjectSafe(cs);
+                ReleaseComObjectSafe(connection);
                 ReleaseComObjectSafe(connector);
                 // The second collect reclaims objects whose finalizers ran in between.
                 GC.Collect();
